@@ -55,8 +55,8 @@ namespace LorlaVel
         }
 
         /// <summary>
-        /// Same header as wav_head_info, but with the given stream size written into both size
-        /// fields instead of zero.
+        /// Same header as wav_head_info, but with the sizes for the given stream size filled in:
+        /// 36 + stream size as the RIFF size and the stream size as the data size.
         /// </summary>
         public byte[] LorlaVelApiFormatToByte(WaveFormat mWavFormat, out int _b_len, int _stream_size = 0)
         {
@@ -70,7 +70,7 @@ namespace LorlaVel
             short _2byte = 0x0001;
             int _4int = 0x10;
 
-            int lSize = _stream_size;        // Total size:  36 + data size
+            int lSize = 36 + _stream_size;        // Total size:  36 + data size
 
             short _blockalign = 0;
 
