@@ -155,8 +155,8 @@ namespace LorlaVel
             if (_stereos != null
                && _stereos.Length > 0)
             {
-                // The stereo format depends on the current mode, so the mode from the previous
-                // start decides the rate used here.
+                // The stereo format depends on the mode, which LorlaVelApiStartMic sets; it
+                // writes this file's header again with that mode's rate.
                 stereos.start_write_wav(_stereos, LorlaVelApiGetStereoAudioFormat());
             }
 
@@ -350,6 +350,7 @@ namespace LorlaVel
             // pairs of stereo frames.
             g_SoundRecord.set_channelNum(2);
             g_LorlaVelApiType = _type;
+            stereos.set_WaveFormat(LorlaVelApiGetStereoAudioFormat());
             if (LorlaVelApiType.LorlaVelApiTypeTwo == _type)
             {
                 g_SoundRecord.set_Samplesrate(16000);

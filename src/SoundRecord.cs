@@ -178,9 +178,9 @@ namespace LorlaVel
                 // again.
                 g_is_record_sound = true;
 
-                // The check thread is created once and kept across stop and start; only
-                // stop_check_mic clears it.
-                if (mCheckThread == null)
+                // The check thread is kept across stop and start; a new one is made when none
+                // runs, after stop_check_mic or after the unplug callback ended it.
+                if (mCheckThread == null || !mCheckThread.IsAlive)
                 {
                     //检测包是否超时
                     g_is_start_check_thread = true;
@@ -216,6 +216,12 @@ namespace LorlaVel
                         // Drains whatever was captured after the last notification, so the tail of
                         // the recording still reaches the callback.
                         RecordCapturedData();
+                        // The notify, the buffer and the device are made anew at each start.
+                        mNotify.Dispose();
+                        mRecBuffer.Dispose();
+                        mRecBuffer = null;
+                        mCapDev.Dispose();
+                        mCapDev = null;
                     }
                     catch (Exception noerr)
                     {
@@ -284,6 +290,11 @@ namespace LorlaVel
             // 创建录制设备
             try
             {
+                // A device left by a start that failed is released before it is replaced.
+                if (mCapDev != null)
+                {
+                    mCapDev.Dispose();
+                }
                 mCapDev = new Capture(devName);
             }
             catch (DirectXException ex)
@@ -438,6 +449,11 @@ namespace LorlaVel
                                 g_check_audio_time = time_tool.get_timets();
                                 info = "检测到采集超时，进行重连成功";
                                 Console.WriteLine(info);
+                                // A RecStop made while this start ran found nothing to stop.
+                                if (!g_is_record_sound)
+                                {
+                                    PrivateRecStop();
+                                }
                             }
                         }
                         else
@@ -512,6 +528,8 @@ namespace LorlaVel
             {
                 String strError = "异常:" + err.Message;
                 Console.WriteLine(strError);
+                // Nothing was read: the offset stays and no old data is delivered again.
+                return;
             }
 
             //直接更改音量大小

@@ -23,6 +23,28 @@ namespace LorlaVel
             return g_wav_head;
         }
 
+        /// <summary>
+        /// Takes a new format and, while a file is open, writes its header again with it; the
+        /// sizes are patched when writing stops.
+        /// </summary>
+        public virtual void set_WaveFormat(WaveFormat mWavFormat)
+        {
+            g_wav_head = mWavFormat;
+            if (g_Writer != null)
+            {
+                try
+                {
+                    g_Writer.Seek(0, SeekOrigin.Begin);
+                    wav_head_info.wirete_wav_headinfo_begin(mWavFormat, g_Writer);
+                    g_Writer.Seek(0, SeekOrigin.End);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("wav_realtime_write set_WaveFormat:" + e.Message);
+                }
+            }
+        }
+
         public long get_file_write_size()
         {
             return g_write_already_len;

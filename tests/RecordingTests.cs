@@ -135,8 +135,13 @@ namespace LorlaVel.Tests
         {
             // 1280-byte capture buffers do not end on a 12-byte group boundary.
             add_device(FOUR_MIC, 1, 2, 5, 3, 4, 6);
+            // Opened before the start that sets the mode.
+            string stereo = Path.Combine(g_dir, "stereo.wav");
+            g_api.LorlaVelApiSaveAudio(stereo);
 
             record(FOUR_MIC, LorlaVelApi.LorlaVelApiType.LorlaVelApiTypeTFour, 800);
+
+            Assert.Equal(48000, BitConverter.ToInt32(File.ReadAllBytes(stereo), 24));
 
             int[] offsets = { 0, 2, 6, 8 };
             for (int i = 0; i < 4; i++)
@@ -212,6 +217,8 @@ namespace LorlaVel.Tests
         private class callback_counter : SoundRecord_Callback
         {
             public int g_bytes = 0;
+            public int g_unplugs = 0;
+            public bool g_keep_checking = true;
 
             public void on_current_voice_data_capture(byte[] CaptureData, int CaptureDataLen, int curr_vol)
             {
@@ -220,8 +227,18 @@ namespace LorlaVel.Tests
 
             public bool on_mic_unplug()
             {
-                return true;
+                Interlocked.Increment(ref g_unplugs);
+                return g_keep_checking;
             }
+        }
+
+        private static void wait_for(Func<bool> _condition)
+        {
+            for (int i = 0; i < 50 && !_condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(_condition());
         }
 
         [Fact]
@@ -243,6 +260,26 @@ namespace LorlaVel.Tests
 
             Assert.Equal(0, record.is_work());
             Assert.True(callback.g_bytes > 0);
+        }
+
+        [Fact]
+        public void sound_record_checks_again_after_the_unplug_callback_ended_it()
+        {
+            string path = add_device("any capture device", 1);
+            SoundRecord record = new SoundRecord();
+            callback_counter callback = new callback_counter();
+            callback.g_keep_checking = false;
+            record.SetCallback(callback);
+            for (int i = 1; i <= 2; i++)
+            {
+                Assert.True(record.RecStart("any capture device"));
+                Thread.Sleep(300);
+                File.Move(path, path + ".out");
+                wait_for(() => callback.g_unplugs == i && record.is_work() == 0);
+                Thread.Sleep(300);
+                File.Move(path + ".out", path);
+            }
+            record.stop_check_mic();
         }
     }
 }

@@ -101,7 +101,7 @@ namespace Microsoft.DirectX.DirectSound
         }
     }
 
-    public class Capture
+    public class Capture : IDisposable
     {
         internal string g_path;
 
@@ -116,6 +116,13 @@ namespace Microsoft.DirectX.DirectSound
                 }
             }
             throw new DirectXException("No capture device has the driver " + _driver_guid);
+        }
+
+        /// <summary>
+        /// A file holds no device to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }
