@@ -204,14 +204,13 @@ namespace LorlaVel.Tests
             }
 
             File.WriteAllBytes(path, content);
-            for (int i = 0; i < 50 && g_got[1].Count == 0; i++)
+            wait_for(() =>
             {
-                Thread.Sleep(100);
-            }
-            lock (g_got)
-            {
-                Assert.NotEmpty(g_got[1]);
-            }
+                lock (g_got)
+                {
+                    return g_got[1].Count > 0;
+                }
+            });
         }
 
         private class callback_counter : SoundRecord_Callback
