@@ -42,7 +42,7 @@ namespace LorlaVel
         private memory_block g_memory_block = new memory_block(2 * 1024 * 1024);
         private LorlaVelApiAudioCallback g_batmic_audio_callback = null;
         private LorlaVelApiAudioDropsCallback g_batmic_drops_callback = null;
-        private bool g_is_frist_packet = true;
+        private bool g_is_first_packet = true;
         private bool g_is_start_audio = false;
         private LorlaVelApiType g_LorlaVelApiType = LorlaVelApiType.LorlaVelApiTypeTwo;
 
@@ -362,7 +362,7 @@ namespace LorlaVel
             
             g_SoundRecord.SetCallback(this);
             // The first buffer after a start is dropped in on_current_voice_data_capture.
-            g_is_frist_packet = true;
+            g_is_first_packet = true;
             if(g_SoundRecord.RecStart(_mic_name))
             {
                 g_is_start_audio = true;
@@ -403,12 +403,12 @@ namespace LorlaVel
             size *= 12;
             // Each mono stream takes 2 of every 12 bytes, so 1200 cached bytes give 1200 stereo
             // bytes and 200 bytes per mic.
-            int size_half = size / 6;
+            int mic_size = size / 6;
             byte[] b_stereos = new byte[size];
-            byte[] b_one = new byte[size_half];
-            byte[] b_two = new byte[size_half];
-            byte[] b_three = new byte[size_half];
-            byte[] b_four = new byte[size_half];
+            byte[] b_one = new byte[mic_size];
+            byte[] b_two = new byte[mic_size];
+            byte[] b_three = new byte[mic_size];
+            byte[] b_four = new byte[mic_size];
 
             Buffer.BlockCopy(g_memory_block.g_memory_block_cache, 0, b_stereos, 0, size);
             int rec = 0;
@@ -463,10 +463,10 @@ namespace LorlaVel
               }
               size *= per_size;
               // Each channel gets half the bytes: 400 frame bytes give 200 bytes for each mic.
-              int pre = size / per_size * 2;
+              int mic_size = size / per_size * 2;
               byte[] b_stereos = new byte[size];
-              byte[] b_one = new byte[pre];
-              byte[] b_two = new byte[pre];
+              byte[] b_one = new byte[mic_size];
+              byte[] b_two = new byte[mic_size];
            
               Buffer.BlockCopy(g_memory_block.g_memory_block_cache, 0, b_stereos, 0, size);
               int j = 0;
@@ -500,9 +500,9 @@ namespace LorlaVel
         /// </summary>
         public void on_current_voice_data_capture(byte[] CaptureData, int CaptureDataLen, int curr_vol)
         {
-            if (g_is_frist_packet)
+            if (g_is_first_packet)
             {
-                g_is_frist_packet = false;
+                g_is_first_packet = false;
                 return;
             }
 

@@ -29,8 +29,8 @@ namespace LorlaVel
         private long g_check_audio_time;
 
         //录音设备
-        private Capture mCapDev = null; // mCapDev
-        private CaptureBuffer mRecBuffer = null; // mRecBuffer
+        private Capture mCapDev = null;
+        private CaptureBuffer mRecBuffer = null;
         WaveFormat mWavFormat;
 
         private int mNextCaptureOffset = 0;      //下次录音时间设备中的偏移量
@@ -53,7 +53,7 @@ namespace LorlaVel
         bool m_wait_thread_exit = false;
         //音量大小数组
         public List<int> VolumnList = new List<int>();
-        string g_decive_name = "";
+        string g_device_name = "";
         private object m_locker = new object();
         public SoundRecord()
         {
@@ -79,7 +79,7 @@ namespace LorlaVel
         //获取选中的麦克风
         public string getSelectMicName()
         {
-            return g_decive_name;
+            return g_device_name;
         }
 
         public WaveFormat get_mWavFormat()
@@ -169,7 +169,7 @@ namespace LorlaVel
                     return false;
                 }
                 //记录设备名字
-                g_decive_name = devname;
+                g_device_name = devname;
 
                 //更新采集包时间
                 g_check_audio_time = time_tool.get_timets();
@@ -223,9 +223,9 @@ namespace LorlaVel
                         mCapDev.Dispose();
                         mCapDev = null;
                     }
-                    catch (Exception noerr)
+                    catch (Exception err)
                     {
-                        Console.WriteLine(noerr.StackTrace);
+                        Console.WriteLine(err.StackTrace);
                     }
                     mNextCaptureOffset = 0;
                     mSampleCount = 0;
@@ -256,22 +256,22 @@ namespace LorlaVel
         //初始化捕获设备
         private bool InitCaptureDevice(string devname = "")
         {
-            CaptureDevicesCollection mDroundCapDevices = new CaptureDevicesCollection();
-            Guid devName = Guid.Empty;
+            CaptureDevicesCollection mCapDevices = new CaptureDevicesCollection();
+            Guid devGuid = Guid.Empty;
             // 查询指定名称的录音设备
-            if (mDroundCapDevices.Count > 0)
+            if (mCapDevices.Count > 0)
             {
                 bool bDeviceExist = false;
                 int i = 0;
-                for (i = 0; i < mDroundCapDevices.Count; i++)
+                for (i = 0; i < mCapDevices.Count; i++)
                 {
-                    DeviceInformation dif = mDroundCapDevices[i];
+                    DeviceInformation dif = mCapDevices[i];
                     // Hash strings are compared, so two devices whose descriptions hash alike
                     // would match the first one found.
                     string v = dif.Description.GetHashCode().ToString();
                     if (v.Equals(devname))
                     {
-                        devName = mDroundCapDevices[i].DriverGuid;
+                        devGuid = mCapDevices[i].DriverGuid;
                         bDeviceExist = true;
                         break;
                     }
@@ -295,7 +295,7 @@ namespace LorlaVel
                 {
                     mCapDev.Dispose();
                 }
-                mCapDev = new Capture(devName);
+                mCapDev = new Capture(devGuid);
             }
             catch (DirectXException ex)
             {
@@ -443,7 +443,7 @@ namespace LorlaVel
                             info = "检测到采集超时，进行重连";
                             Console.WriteLine(info);
                             //尝试进行重连
-                            if (privateRecStart(g_decive_name.GetHashCode().ToString()))
+                            if (privateRecStart(g_device_name.GetHashCode().ToString()))
                             {
                                 //更新采集包时间
                                 g_check_audio_time = time_tool.get_timets();
@@ -540,9 +540,9 @@ namespace LorlaVel
                     m_callback.on_current_voice_data_capture(CaptureData, CaptureData.Length, CurrentVolume);
                 }
             }
-            catch (Exception ess)
+            catch (Exception err)
             {
-                Console.WriteLine("异常:" + ess.Message);
+                Console.WriteLine("异常:" + err.Message);
             }
 
             try
@@ -553,9 +553,9 @@ namespace LorlaVel
                 // buffer holds a whole number of them in the example, it wraps exactly to 0.
                 mNextCaptureOffset %= mBufferSize; // Circular buffer
             }
-            catch (Exception ess)
+            catch (Exception err)
             {
-                Console.WriteLine("异常:" + ess.Message);
+                Console.WriteLine("异常:" + err.Message);
             }
         }
     }
