@@ -67,8 +67,8 @@ namespace LorlaVel
             char[] chardata = new char[] { 'd', 'a', 't', 'a' };
 
 
-            short _2byte = 0x0001;
-            int _4int = 0x10;
+            short _format_tag = 0x0001;
+            int _fmt_size = 0x10;
 
             int lSize = 36 + _stream_size;        // Total size:  36 + data size
 
@@ -102,11 +102,11 @@ namespace LorlaVel
             char_copy_byte(charfmt, ref _b, i);
             i += charfmt.Length;
 
-            by = BitConverter.GetBytes(_4int);
+            by = BitConverter.GetBytes(_fmt_size);
             Buffer.BlockCopy(by, 0, _b, i, by.Length);
             i += by.Length;
 
-            by = BitConverter.GetBytes(_2byte);
+            by = BitConverter.GetBytes(_format_tag);
             Buffer.BlockCopy(by, 0, _b, i, by.Length);
             i += by.Length;
 

@@ -33,8 +33,8 @@ namespace LorlaVel
             char[] chardata = new char[] { 'd', 'a', 't', 'a' };
 
 
-            short _2byte = 0x0001;
-            int _4int = 0x10;
+            short _format_tag = 0x0001;
+            int _fmt_size = 0x10;
 
             // Left at zero here; wirete_wav_headinfo_end patches the RIFF size and data size once
             // the length is known.
@@ -63,10 +63,10 @@ namespace LorlaVel
             _Writer.Write(charWAVE);
             _Writer.Write(charfmt);
             // The fmt chunk is 16 bytes long, the plain PCM layout.
-            _Writer.Write(_4int);
+            _Writer.Write(_fmt_size);
 
             // Format code 1 marks uncompressed PCM.
-            _Writer.Write(_2byte);
+            _Writer.Write(_format_tag);
             _Writer.Write(mWavFormat.Channels);					//声道
 
             _Writer.Write(mWavFormat.SamplesPerSecond);			//采样率
@@ -105,8 +105,8 @@ namespace LorlaVel
             char[] chardata = new char[] { 'd', 'a', 't', 'a' };
 
 
-            short _2byte = 0x0001;
-            int _4int = 0x10;
+            short _format_tag = 0x0001;
+            int _fmt_size = 0x10;
 
             int lSize = 0x00;        // Total size:  36 + data size
 
@@ -142,11 +142,11 @@ namespace LorlaVel
             char_copy_byte(charfmt, ref _b, i);
             i += charfmt.Length;
 
-            by = BitConverter.GetBytes(_4int);
+            by = BitConverter.GetBytes(_fmt_size);
             Buffer.BlockCopy(by, 0, _b, i, by.Length);
             i += by.Length;
 
-            by = BitConverter.GetBytes(_2byte);
+            by = BitConverter.GetBytes(_format_tag);
             Buffer.BlockCopy(by, 0, _b, i, by.Length);
             i += by.Length;
 
