@@ -67,7 +67,7 @@ namespace LorlaVel
             char[] chardata = new char[] { 'd', 'a', 't', 'a' };
 
 
-            short _format_tag = 0x0001;
+            short _format_tag = (short)WaveFormatTag.Pcm;
             int _fmt_size = 0x10;
 
             int lSize = 36 + _stream_size;        // Total size:  36 + data size

@@ -397,7 +397,7 @@ namespace LorlaVel
                 {
                     // The timestamp is refreshed before the exit check, so every wakeup, including
                     // the one used to stop, counts as activity for CheckThread.
-                    mNotificationEvent.WaitOne(-1, true);
+                    mNotificationEvent.WaitOne(Timeout.Infinite, true);
                     //更新采集包时间
                     g_check_audio_time = time_tool.get_timets();
                     if (m_wait_thread_exit)

@@ -152,7 +152,7 @@ namespace LorlaVel
                 DateTime dtFrom = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                 // Uses local time, not UTC, so the value is offset from Unix milliseconds by the
                 // local zone offset; 10000 ticks make one millisecond.
-                long lMillTime = ((lTicks - dtFrom.Ticks) / 10000L);
+                long lMillTime = ((lTicks - dtFrom.Ticks) / TimeSpan.TicksPerMillisecond);
                 return lMillTime;
             }
 

@@ -33,7 +33,7 @@ namespace LorlaVel
             char[] chardata = new char[] { 'd', 'a', 't', 'a' };
 
 
-            short _format_tag = 0x0001;
+            short _format_tag = (short)WaveFormatTag.Pcm;
             int _fmt_size = 0x10;
 
             // Left at zero here; wirete_wav_headinfo_end patches the RIFF size and data size once
@@ -105,7 +105,7 @@ namespace LorlaVel
             char[] chardata = new char[] { 'd', 'a', 't', 'a' };
 
 
-            short _format_tag = 0x0001;
+            short _format_tag = (short)WaveFormatTag.Pcm;
             int _fmt_size = 0x10;
 
             int lSize = 0x00;        // Total size:  36 + data size
