@@ -150,8 +150,7 @@ namespace LorlaVel
                 }
                 catch (Exception err)
                 {
-                    String strError = "异常:" + err.Message;
-                    Console.WriteLine(strError);
+                    Console.WriteLine("异常:" + err.Message);
                 }
             }
             return false;
@@ -299,8 +298,7 @@ namespace LorlaVel
             }
             catch (DirectXException ex)
             {
-                String strError = "异常:" + ex.Message;
-                Console.WriteLine(strError);
+                Console.WriteLine("异常:" + ex.Message);
                 return false;
             }
             return true;
@@ -340,8 +338,7 @@ namespace LorlaVel
             }
             catch (Exception err)
             {
-                String strError = "异常:" + err.Message;
-                Console.WriteLine(strError);
+                Console.WriteLine("异常:" + err.Message);
             }
         }
 
@@ -382,8 +379,7 @@ namespace LorlaVel
             }
             catch (Exception err)
             {
-                String strError = "异常:" + err.Message;
-                Console.WriteLine(strError);
+                Console.WriteLine("异常:" + err.Message);
                 return false;
             }
         }
@@ -406,8 +402,7 @@ namespace LorlaVel
                 }
                 catch (Exception err)
                 {
-                    String strError = "SoundRecord::WaitThread 异常:" + err.Message;
-                    Console.WriteLine(strError);
+                    Console.WriteLine("SoundRecord::WaitThread 异常:" + err.Message);
                 }
             }
         }
@@ -432,7 +427,6 @@ namespace LorlaVel
             {
                 if (g_is_record_sound)
                 {
-                    String info;       
                     try
                     {
                         // After a drop the loop retries a full start every 200 ms until one
@@ -440,15 +434,13 @@ namespace LorlaVel
                         if (g_check_audio_time == 0)
                         {
                             //已经停止
-                            info = "检测到采集超时，进行重连";
-                            Console.WriteLine(info);
+                            Console.WriteLine("检测到采集超时，进行重连");
                             //尝试进行重连
                             if (privateRecStart(g_device_name.GetHashCode().ToString()))
                             {
                                 //更新采集包时间
                                 g_check_audio_time = time_tool.get_timets();
-                                info = "检测到采集超时，进行重连成功";
-                                Console.WriteLine(info);
+                                Console.WriteLine("检测到采集超时，进行重连成功");
                                 // A RecStop made while this start ran found nothing to stop.
                                 if (!g_is_record_sound)
                                 {
@@ -465,8 +457,7 @@ namespace LorlaVel
                             if (_diff_time >= 500)
                             {
                                 //进行重连超时
-                                info = "检测到采集超时，进行断开";
-                                Console.WriteLine(info);
+                                Console.WriteLine("检测到采集超时，进行断开");
 
                                 //断开设备
                                 PrivateRecStop();
@@ -477,8 +468,7 @@ namespace LorlaVel
                                 {
                                     // Returning false ends recording and this thread; returning
                                     // true keeps the thread retrying the reconnect.
-                                    bool _b = m_callback.on_mic_unplug();
-                                    if (!_b)
+                                    if (!m_callback.on_mic_unplug())
                                     {
                                         //结束录音线程
                                         RecStop();
@@ -492,8 +482,7 @@ namespace LorlaVel
                     }
                     catch (Exception err)
                     {
-                        String strError = "异常:" + err.Message;
-                        Console.WriteLine(strError);
+                        Console.WriteLine("异常:" + err.Message);
                     }
 
                 }
@@ -522,12 +511,11 @@ namespace LorlaVel
                 return;
             try
             {
-                CaptureData = (byte[])this.mRecBuffer.Read(mNextCaptureOffset, typeof(byte), LockFlag.None, (Int32)LockSize);
+                CaptureData = (byte[])mRecBuffer.Read(mNextCaptureOffset, typeof(byte), LockFlag.None, LockSize);
             }
             catch (Exception err)
             {
-                String strError = "异常:" + err.Message;
-                Console.WriteLine(strError);
+                Console.WriteLine("异常:" + err.Message);
                 // Nothing was read: the offset stays and no old data is delivered again.
                 return;
             }

@@ -15,8 +15,7 @@ namespace LorlaVel
         {
             if (_format_b)
             {
-                DateTime dt = DateTime.Now;
-                return dt.ToString("yyyy-MM-dd HH:mm:ss");
+                return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             }
             else
             {
@@ -81,10 +80,8 @@ namespace LorlaVel
                 s = s - hh * 3600;
                 int mm = s / 60;
                 s  = s - mm * 60;
-                int ss = s;
 
-                string str = get_time_double_str(hh) + ":" + get_time_double_str(mm) + ":" + get_time_double_str(ss) + "." + ms;
-                return str;
+                return get_time_double_str(hh) + ":" + get_time_double_str(mm) + ":" + get_time_double_str(s) + "." + ms;
             }
 
             /// <summary>
@@ -96,10 +93,8 @@ namespace LorlaVel
                 int s = _ms / 1000;
                 int mm = s / 60;
                 s = s - mm * 60;
-                int ss = s;
 
-                string str = get_time_double_str(mm) + ":" + get_time_double_str(ss);
-                return str;
+                return get_time_double_str(mm) + ":" + get_time_double_str(s);
             }
 
             /// <summary>
@@ -123,8 +118,7 @@ namespace LorlaVel
             public static string get_id()
             {
                 string str = get_now_time(false);
-                int num = get_next_number();
-                str += num;
+                str += get_next_number();
                 return str;
             }
 
@@ -137,7 +131,7 @@ namespace LorlaVel
 
             public static string get_date_hh_mm_ss()
             {
-                return DateTime.Now.ToLongTimeString().ToString();
+                return DateTime.Now.ToLongTimeString();
             }
 
             public static string get_date_yyyy_mm_dd_hh_mm_ss()
@@ -147,19 +141,16 @@ namespace LorlaVel
 
             public static long get_timets()
             {
-                DateTime dtNow = DateTime.Now;
-                long lTicks = dtNow.Ticks;
+                long lTicks = DateTime.Now.Ticks;
                 DateTime dtFrom = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                 // Uses local time, not UTC, so the value is offset from Unix milliseconds by the
-                // local zone offset; 10000 ticks make one millisecond.
-                long lMillTime = ((lTicks - dtFrom.Ticks) / TimeSpan.TicksPerMillisecond);
-                return lMillTime;
+                // local zone offset.
+                return (lTicks - dtFrom.Ticks) / TimeSpan.TicksPerMillisecond;
             }
 
             public static long get_timess()
             {
-                DateTime dtNow = DateTime.Now;
-                long lTicks = dtNow.Ticks;
+                long lTicks = DateTime.Now.Ticks;
                 DateTime dtFrom = new DateTime(1970, 1, 1, 0, 0, 0, 0);
                 // Returns 100-ns ticks, not seconds, from the same local-time base.
                 return lTicks - dtFrom.Ticks;

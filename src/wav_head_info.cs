@@ -194,10 +194,10 @@ namespace LorlaVel
                     _Writer.Seek(4, SeekOrigin.Begin);	//第4字节是整个文件除了8字节头部信息之后的数据大小
                     // RIFF size counts everything after the first 8 bytes: 36 header bytes plus
                     // the data, so 32000 data bytes give 32036.
-                    _Writer.Write((Int32)(_data_len + 36));
+                    _Writer.Write(_data_len + 36);
 
                     _Writer.Seek(40, SeekOrigin.Begin);	//第40字节是实际数据长度
-                    _Writer.Write((Int32)(_data_len));
+                    _Writer.Write(_data_len);
                 }
                 catch (Exception)
                 {
