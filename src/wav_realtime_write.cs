@@ -16,11 +16,11 @@ namespace LorlaVel
         /// An int holds the data length, so it wraps after about 2 GB of audio.
         /// </summary>
         int g_write_already_len = 0;
-        WaveFormat g_wav_head;
+        WaveFormat g_wav_format;
 
         public WaveFormat get_WaveFormat()
         {
-            return g_wav_head;
+            return g_wav_format;
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace LorlaVel
         /// </summary>
         public virtual void set_WaveFormat(WaveFormat mWavFormat)
         {
-            g_wav_head = mWavFormat;
+            g_wav_format = mWavFormat;
             if (g_Writer != null)
             {
                 try
@@ -52,12 +52,12 @@ namespace LorlaVel
 
         public int get_bits()
         {
-            return g_wav_head.BitsPerSample;
+            return g_wav_format.BitsPerSample;
         }
 
         public virtual bool start_write_wav(string _path, WaveFormat mWavFormat)
         {
-            g_wav_head = mWavFormat;
+            g_wav_format = mWavFormat;
             // A null or empty path writes nothing, and later writes are skipped because the writer
             // stays null.
             if (_path == null
